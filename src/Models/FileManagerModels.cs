@@ -196,4 +196,40 @@ namespace SOLRETOR.SLC.Client.UI.Models
         [JsonPropertyName("items")]
         public List<DosyaSunucuOgesi> Items { get; set; } = new();
     }
+
+    /// <summary>
+    /// Yol kırıntısı: kökten bulunulan klasöre kadar bir adım.
+    /// </summary>
+    public class BreadcrumbVerisi
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [JsonPropertyName("linkUrl")]
+        public string LinkUrl { get; set; } = string.Empty;
+    }
+
+    /// <summary>
+    /// Dosya sunucusunun listelediği bir klasör ya da dosya.
+    /// </summary>
+    public class DosyaSunucuOgesi
+    {
+        [JsonPropertyName("name")]
+        public string Name { get; set; } = string.Empty;
+
+        [JsonPropertyName("isDirectory")]
+        public bool IsDirectory { get; set; }
+
+        [JsonPropertyName("size")]
+        public long Size { get; set; }
+
+        [JsonPropertyName("lastWriteTime")]
+        public DateTime LastWriteTime { get; set; }
+
+        [JsonPropertyName("linkUrl")]
+        public string LinkUrl { get; set; } = string.Empty;
+
+        [JsonPropertyName("iconUrl")]
+        public string? IconUrl { get; set; }
+    }
 }

@@ -45,27 +45,27 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
         Veritabani = new VeritabaniViewModel();
 
         _serviceRunning = this.WhenAnyValue(x => x.ServisCalisiyor)
-            .ToProperty(this, x => x.ServiceRunning, false);
+            .ToProperty(this, x => x.ServiceRunning, initialValue: false);
 
         _serviceStopped = this
             .WhenAnyValue(x => x.ServiceRunning)
             .Select(r => !r)
-            .ToProperty(this, x => x.ServiceStopped, false);
+            .ToProperty(this, x => x.ServiceStopped, initialValue: false);
 
         _portAyariVisible = this
             .WhenAnyValue(x => x.ServiceRunning)
             .Select(r => !r)
-            .ToProperty(this, x => x.PortAyariVisible, false);
+            .ToProperty(this, x => x.PortAyariVisible, initialValue: false);
 
         _lisanslarVisible = this
             .WhenAnyValue(x => x.IslemAdimi)
             .Select(a => a == IslemAsamasi.ServisSecildi)
-            .ToProperty(this, x => x.LisanslarVisible, false);
+            .ToProperty(this, x => x.LisanslarVisible, initialValue: false);
 
         _veritabaniVisible = this
             .WhenAnyValue(x => x.ServisBaglantiDurumu)
             .Select(b => b == BaglantiDurumu.Bagli)
-            .ToProperty(this, x => x.VeritabaniVisible, false);
+            .ToProperty(this, x => x.VeritabaniVisible, initialValue: false);
 
         // WhenAnyValue ile otomatik bildiriliyor — manuel PC'lere gerek yok
         _servisBaglantiDurumText = this
@@ -82,7 +82,7 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
         _yenidenBaglanVisible = this
             .WhenAnyValue(x => x.ServisBaglantiDurumu)
             .Select(b => b == BaglantiDurumu.BagliDegil)
-            .ToProperty(this, x => x.YenidenBaglanVisible, false);
+            .ToProperty(this, x => x.YenidenBaglanVisible, initialValue: false);
 
         _lisansSunucuBaglantiDurumText = this
             .WhenAnyValue(x => x.LisansSunucuBaglantiDurumu)
