@@ -13,8 +13,6 @@ public sealed class ProtoSocket(WebSocket socket, AotProtoSerializer serializer)
 
     public WebSocket Socket => socket;
 
-    public AotProtoSerializer Serializer => serializer;
-
     public async Task SendAsync(ProtoEnvelope envelope, CancellationToken ct = default)
     {
         var veri = serializer.WriteEnvelope(envelope);

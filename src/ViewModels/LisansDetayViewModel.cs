@@ -118,7 +118,7 @@ namespace SOLRETOR.SLC.Client.UI.ViewModels
                 // The failure is shown directly from the command, so this view model needs a WPF
                 // dispatcher context. Exceptions from the call itself are not caught here and
                 // surface through the command's ThrownExceptions.
-                MessageBox.Show("Terminal anahtarı sıfırlanamadı: " + resp.HataMesaji, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+                HataGoster("Terminal anahtarı sıfırlanamadı: " + resp.HataMesaji);
             }
         }
 
@@ -142,8 +142,17 @@ namespace SOLRETOR.SLC.Client.UI.ViewModels
             }
             else
             {
-                MessageBox.Show("Terminal açıklaması güncellenemedi: " + resp.HataMesaji, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
+                HataGoster("Terminal açıklaması güncellenemedi: " + resp.HataMesaji);
             }
+        }
+
+        /// <summary>
+        /// Kept out of the async methods: a method that names a WPF type can't be compiled where WPF
+        /// isn't loaded, as in the tests on Linux, even when that branch never runs.
+        /// </summary>
+        private static void HataGoster(string mesaj)
+        {
+            MessageBox.Show(mesaj, "Hata", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using SOLRETOR.SLC.Client.UI.Services;
-using Xunit;
 
 // The tests share appsettings.json in the output folder and host servers, so they run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
