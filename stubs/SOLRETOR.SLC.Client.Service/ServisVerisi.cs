@@ -13,6 +13,27 @@ public class ServisVerisi
     public List<FirmaKaydi> Firmalar { get; set; } = [];
     public string? SeciliVergiNo { get; set; }
     public string? SeciliServisGuid { get; set; }
+    public VeritabaniBaglantisi? Veritabani { get; set; }
+    public List<YedekKaydi> Yedekler { get; set; } = [];
+}
+
+/// <summary>
+/// The database server settings saved by VeritabaniAyarlariniKaydet; SunucuAdi may end in ":port".
+/// </summary>
+public class VeritabaniBaglantisi
+{
+    public string SunucuAdi { get; set; } = string.Empty;
+    public string KullaniciAdi { get; set; } = string.Empty;
+    public string Parola { get; set; } = string.Empty;
+}
+
+/// <summary>One finished backup in the history; its size and presence are read from the disk.</summary>
+public class YedekKaydi
+{
+    public string VeritabaniAdi { get; set; } = string.Empty;
+    public string DosyaAdi { get; set; } = string.Empty;
+    public string DosyaYolu { get; set; } = string.Empty;
+    public DateTime Tarih { get; set; }
 }
 
 public class IlKaydi

@@ -12,8 +12,9 @@ public static class YerelServis
 {
     /// <summary>
     /// Builds the stand-in from command-line arguments: Program runs it, tests host it in-process.
-    /// Settings: Kestrel:EndPoints:Htt:Url (the port the client reads from the same key) and
-    /// VeriDosyasi (the data file, relative to the program's folder).
+    /// Settings: Kestrel:EndPoints:Htt:Url (the port the client reads from the same key),
+    /// VeriDosyasi (the data file) and YedekKlasoru (the backup folder), relative to the program's
+    /// folder.
     /// </summary>
     public static WebApplication Olustur(string[] args)
     {
@@ -27,6 +28,8 @@ public static class YerelServis
         var depo = new VeriDeposu(Path.Combine(AppContext.BaseDirectory, builder.Configuration["VeriDosyasi"] ?? "veri.json"));
         var istemciler = new Istemciler(serializer);
         var islemler = new IstemciIslemleri(depo, istemciler);
+        var veritabani = new VeritabaniIslemleri(depo, istemciler,
+            Path.Combine(AppContext.BaseDirectory, builder.Configuration["YedekKlasoru"] ?? "yedekler"));
 
         var tablo = new IslemTablosu(serializer);
         tablo.Ekle<LocalClientStateRequest, LocalClientStateResponse>("LocalClientState", islemler.LocalClientState);
@@ -39,6 +42,11 @@ public static class YerelServis
         tablo.Ekle<ServisSecRequest, ServisSecResponse>("ServisSec", islemler.ServisSec);
         tablo.Ekle<TerminalAnahtariniGuncelleRequest, TerminalAnahtariniGuncelleResponse>("TerminalAnahtariniGuncelle", islemler.TerminalAnahtariniGuncelle);
         tablo.Ekle<TerminalAciklamaGuncelleRequest, TerminalAciklamaGuncelleResponse>("TerminalAciklamaGuncelle", islemler.TerminalAciklamaGuncelle);
+        tablo.Ekle<VeritabaniAyarlariniAlRequest, VeritabaniAyarlariniAlResponse>("VeritabaniAyarlariniAl", veritabani.VeritabaniAyarlariniAl);
+        tablo.Ekle<VeritabaniAyarlariniKaydetRequest, VeritabaniAyarlariniKaydetResponse>("VeritabaniAyarlariniKaydet", veritabani.VeritabaniAyarlariniKaydet);
+        tablo.Ekle<VeritabanlariniListeleRequest, VeritabanlariniListeleResponse>("VeritabanlariniListele", veritabani.VeritabanlariniListele);
+        tablo.Ekle<VeritabaniYedekleriniListeleRequest, VeritabaniYedekleriniListeleResponse>("VeritabaniYedekleriniListele", veritabani.VeritabaniYedekleriniListele);
+        tablo.Ekle<VeritabaniYedegiAlRequest, VeritabaniYedegiAlResponse>("VeritabaniYedegiAl", veritabani.VeritabaniYedegiAl);
 
         var app = builder.Build();
         app.UseWebSockets();
