@@ -1,4 +1,5 @@
 using System.Reactive.Linq;
+using SOLRETOR.SLC.Client.UI.Models;
 using SOLRETOR.SLC.Client.UI.ViewModels;
 using static SOLRETOR.SLC.Client.Tests.YerelServisOrtami;
 
@@ -70,6 +71,13 @@ public class VeritabaniViewModelTests
             var vm = await AyarlariKaydetAsync(istemci, Parola);
             // MainViewModel hands the notification to the view model the same way.
             istemci.VeritabaniYedekTamamlandi += vm.YedekTamamlandi;
+
+            // A database the server doesn't have is refused at once and its row is freed.
+            var olmayan = new VeritabaniSatiri { Ad = "olmayan_veritabani" };
+            await vm.YedekAl.Execute(olmayan);
+            Assert.False(olmayan.YedekAliniyor);
+            Assert.StartsWith("Yedekleme başlatılamadı: ", vm.HataMesaji);
+
             var satir = vm.Veritabanlari.Single(v => v.Ad == OrnekVeritabani);
             vm.SeciliVeritabani = satir;
 
