@@ -18,7 +18,7 @@ public class Istemciler(AotProtoSerializer serializer)
     /// </summary>
     public async Task YayinlaAsync<T>(string method, T bildirim)
     {
-        var zarf = new ProtoEnvelope { Method = method, Payload = serializer.ToPayload(bildirim) };
+        var zarf = Bildirim(method, bildirim);
         foreach (var kanal in _bagli.Keys)
         {
             try
@@ -29,4 +29,8 @@ public class Istemciler(AotProtoSerializer serializer)
             { }
         }
     }
+
+    /// <summary>A notification's envelope: its method name and payload, with no id.</summary>
+    public ProtoEnvelope Bildirim<T>(string method, T bildirim) =>
+        new() { Method = method, Payload = serializer.ToPayload(bildirim) };
 }

@@ -71,11 +71,8 @@ public static class YerelServis
             {
                 // The licence server counts as reachable here; the client opens registration and
                 // service selection only after this notification.
-                await kanal.SendAsync(new ProtoEnvelope
-                {
-                    Method = "LisansSunucuBaglantiDurumuDegisti",
-                    Payload = serializer.ToPayload(new LisansSunucuBaglantiDurumuDegistiNotification { Bagli = true })
-                }, durdurma);
+                await kanal.SendAsync(istemciler.Bildirim("LisansSunucuBaglantiDurumuDegisti",
+                    new LisansSunucuBaglantiDurumuDegistiNotification { Bagli = true }), durdurma);
 
                 while (await kanal.ReceiveAsync(durdurma) is { } istek)
                     await kanal.SendAsync(await tablo.CevaplaAsync(istek), durdurma);
