@@ -740,9 +740,10 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
             // Dışarıdan erişilen PortText'i bir kez oku, döngü bitene kadar sabit kullan
             var port = PortText;
 
-            // The loop retries until a connection succeeds or shutdown is requested; every failure
-            // shows a 10-second countdown (10, 9, ... 1) and then tries again.
-            while (true)
+            // The loop retries until a connection succeeds, shutdown is requested or KapatAsync
+            // clears the client; every failure shows a 10-second countdown (10, 9, ... 1) and then
+            // tries again.
+            while (_client is not null)
             {
                 try
                 {
