@@ -17,7 +17,7 @@ public class MainViewModelTests
         var port = ((IPEndPoint)dinleyici.LocalEndpoint).Port;
         dinleyici.Stop();
 
-        var vm = new MainViewModel { PortText = port.ToString() };
+        await using var vm = new MainViewModel { PortText = port.ToString() };
         // The notification handlers reach for the WPF dispatcher, absent here, so the connection
         // may drop right after it is made: the states are recorded as they change.
         var durumlar = new ConcurrentQueue<BaglantiDurumu>();
@@ -28,11 +28,6 @@ public class MainViewModelTests
         vm.YenidenBaglan.Execute().Subscribe();
 
         await using var ortam = await YerelServisOrtami.BaslatAsync($"--Kestrel:EndPoints:Htt:Url=http://localhost:{port}");
-        var bitis = DateTime.UtcNow + TimeSpan.FromSeconds(25);
-        while (!durumlar.Contains(BaglantiDurumu.Bagli) && DateTime.UtcNow < bitis)
-            await Task.Delay(50);
-        await vm.DisposeAsync();
-
-        Assert.Contains(BaglantiDurumu.Bagli, durumlar);
+        await YerelServisOrtami.Bekle(() => durumlar.Contains(BaglantiDurumu.Bagli), "servise bağlanma", TimeSpan.FromSeconds(25));
     }
 }

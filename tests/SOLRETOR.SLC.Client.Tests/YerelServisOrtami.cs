@@ -86,9 +86,9 @@ public sealed class YerelServisOrtami : IAsyncDisposable
     }
 
     /// <summary>Waits until the condition holds, as the view models load in the background.</summary>
-    public static async Task Bekle(Func<bool> kosul, string ne)
+    public static async Task Bekle(Func<bool> kosul, string ne, TimeSpan? sure = null)
     {
-        var bitis = DateTime.UtcNow + Sure;
+        var bitis = DateTime.UtcNow + (sure ?? Sure);
         while (!kosul())
         {
             if (DateTime.UtcNow > bitis)
