@@ -102,14 +102,15 @@ public class FirmaKayitViewModel : ReactiveObject, IDisposable
             .Select(t => !t.Item1 || t.Item2 != BaglantiDurumu.Bagli)
             .ToProperty(this, x => x.BaglantiSorunuVar);
 
-        // Lookup fires only once the tax number has at least 10 characters and typing has paused
-        // for 500 ms; DistinctUntilChanged keeps a repeated value from querying twice, and Switch
-        // drops the result of an older query when a newer number arrives.
+        // Lookup fires only once the tax number has at least 10 characters, typing has paused for
+        // 500 ms and the service is connected; DistinctUntilChanged keeps a repeated value from
+        // querying twice, and Switch drops the result of an older query when a newer number
+        // arrives.
         this.WhenAnyValue(x => x.VergiNo)
             .Where(v => v.Length >= 10)
             .Throttle(TimeSpan.FromMilliseconds(500))
-            .DistinctUntilChanged()
             .Where(_ => IsConnected)
+            .DistinctUntilChanged()
             .ObserveOn(RxApp.MainThreadScheduler)
             .Select(vn => Observable.FromAsync(() => VergiNoSorgulaAsync(vn)))
             .Switch()
@@ -149,8 +150,8 @@ public class FirmaKayitViewModel : ReactiveObject, IDisposable
             .Where(s => !string.IsNullOrEmpty(s) && !_ilProgrammaticChange)
             .Select(ilAdi => Observable.FromAsync(async () =>
             {
-                // Each new province cancels the previous load's token; a cancelled load returns an
-                // empty list rather than stale districts, and Switch also discards its output.
+                // Each new province cancels the previous load's token; a cancelled load emits
+                // nothing rather than stale districts, and Switch also discards its output.
                 _ilceLoadingCts?.Cancel();
                 _ilceLoadingCts = new CancellationTokenSource();
                 var ct = _ilceLoadingCts.Token;
@@ -164,11 +165,12 @@ public class FirmaKayitViewModel : ReactiveObject, IDisposable
                 // province would not exist in the new list.
                 SeciliIlceId = 0;
                 var ilceler = await IlceleriYukleAsync(il.Id);
-                return ct.IsCancellationRequested ? new ObservableCollection<IlceModel>() : ilceler;
+                return ct.IsCancellationRequested ? null : ilceler;
             }))
             .Switch()
+            .Where(ilceler => ilceler is not null)
             .ObserveOn(RxApp.MainThreadScheduler)
-            .Subscribe(ilceler => Ilceler = ilceler)
+            .Subscribe(ilceler => Ilceler = ilceler!)
             .DisposeWith(_disposables);
 
         // Editing a field clears its error flag; the Where keeps the setter from running when no
@@ -493,7 +495,7 @@ public class FirmaKayitViewModel : ReactiveObject, IDisposable
                 SektorId = response.Firma.SektorId;
 
                 // Cancelling first makes any district load still running for a user-chosen
-                // province return an empty list instead of overwriting the districts loaded here.
+                // province drop its result instead of overwriting the districts loaded here.
                 _ilceLoadingCts?.Cancel();
                 // The flag suppresses the district-loading pipeline for this assignment, because
                 // the districts are loaded below with the found record's own id; without it both
@@ -519,6 +521,14 @@ public class FirmaKayitViewModel : ReactiveObject, IDisposable
             }
             else
             {
+                // A company found before leaves no data in the fields of the new record.
+                if (FirmaMevcut)
+                {
+                    Unvan = VergiDairesi = Yetkili = Tel = Gsm = Eposta = Il = Adres = WebSitesi = string.Empty;
+                    SektorId = 1;
+                    SeciliIlceId = 0;
+                    Ilceler = [];
+                }
                 FirmaMevcut = false;
                 Mesaj = "Yeni firma kaydı yapılacak.";
                 AlanlarSaltOkunur = false;

@@ -115,6 +115,8 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
     {
         _shutdownCts.Cancel();
         await KapatAsync();
+        // A cancelled connection attempt releases the lock before it is disposed.
+        await _baglantiLock.WaitAsync();
         _disposables.Dispose();
         _shutdownCts.Dispose();
         _baglantiLock.Dispose();
@@ -135,7 +137,7 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
         // 2. Backend bağlantı (bağımsız — servis durumundan bağımsız)
         if (serviceStatus.IsRunning)
         {
-            await ServisBaglantisiDeneAsync();
+            _ = ServisBaglantisiDeneAsync();
         }
 
         // 3. Periyodik servis durumu takibi
@@ -457,9 +459,10 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
         {
             // Firma seçilmeden sonlandırılırsa program kapanır
             Log("Firma kayıt ekranı kapatıldı.");
-            // Closing the registration dialog without a result ends the whole application, not
-            // just the dialog.
-            Application.Current.Shutdown();
+            // Closing the registration dialog without a result ends the whole application only
+            // while no company is registered; otherwise just the dialog closes.
+            if (!FirmaSecili)
+                Application.Current.Shutdown();
         }
     }
 
@@ -570,7 +573,9 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
                     if (info.IsRunning)
                     {
                         StatusMesaj = "Servis çalışıyor.";
-                        await ServisBaglantisiDeneAsync();
+                        // Not awaited: a connection that keeps failing retries until the service
+                        // stops, which this poll must still see.
+                        _ = ServisBaglantisiDeneAsync();
                     }
                     else
                     {
@@ -629,8 +634,8 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
 
     private void OnLisanslarGuncellendi(Shared.Protos.LisanslarGuncellendiNotification notification)
     {
-        // Lisansları tekrar yükle
-        _ = LisanslariYukleAsync();
+        // Lisansları tekrar yükle; the log and the lists are used on the UI thread only.
+        Application.Current.Dispatcher.Invoke(() => _ = LisanslariYukleAsync());
     }
 
     private void OnVeritabaniYedekTamamlandi(Shared.Protos.VeritabaniYedekTamamlandiNotification notification)
@@ -659,10 +664,10 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
         
         if (_shutdownCts.IsCancellationRequested) return;
 
-        // Reconnection runs off the calling thread and its exceptions are swallowed, so a failure
-        // here cannot escape from the client's event. The shutdown check above keeps a closing
-        // window from dialing again.
-        _ = Task.Run(async () =>
+        // Reconnection runs on the UI thread, where the setup dialogs it may open must be shown,
+        // and its exceptions are swallowed, so a failure here cannot escape from the client's
+        // event. The shutdown check above keeps a closing window from dialing again.
+        _ = Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             try { await ServisBaglantisiDeneAsync(); }
             catch { }
@@ -848,9 +853,7 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
             FirmaUnvan = state.Firma?.Unvan ?? "-";
             SeciliServisAdi = state.ServisAdi ?? string.Empty;
 
-            // The second check looks at ServisAdi while the first looked at ServisGuid, so a state
-            // that has a name but no GUID passes here.
-            if (string.IsNullOrWhiteSpace(state.ServisAdi))
+            if (string.IsNullOrWhiteSpace(state.ServisGuid))
             {
                 Log("Servis seçimi yapılmadan işlem sonlandırıldı.");
                 StatusMesaj = "Servis seçimi yapılmadan işlem sonlandırıldı.";

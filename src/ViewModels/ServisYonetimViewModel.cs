@@ -148,11 +148,12 @@ public class ServisYonetimViewModel : ReactiveObject, IDisposable
 
 		try
 		{
-			// SeciliServis is read again after the await, so changing the selection during the
-			// call changes what gets returned.
-			var cevap = await _client.ServisSecAsync(new ServisSecRequest { ServisGuid = SeciliServis.ServisGuid });
+			// The service is taken before the call, so changing the selection meanwhile does not
+			// change what gets returned.
+			var servis = SeciliServis;
+			var cevap = await _client.ServisSecAsync(new ServisSecRequest { ServisGuid = servis.ServisGuid });
 			if (cevap.Basarili)
-				return SeciliServis;
+				return servis;
 			else
 				Mesaj = $"Seçilemedi: {cevap.HataMesaji}";
 		}

@@ -83,7 +83,7 @@ public class VeritabaniViewModel : ReactiveObject
 		{
 			this.RaiseAndSetIfChanged(ref seciliVeritabani, value);
 			// Every selection change, including setting null, reloads backups without awaiting.
-			// Overlapping loads may finish out of order, and the last to finish wins.
+			// A load that finishes after the selection has moved on is dropped.
 			_ = YedekleriYukleAsync();
 		}
 	}
@@ -315,6 +315,9 @@ public class VeritabaniViewModel : ReactiveObject
 			{
 				VeritabaniAdi = veritabaniAdi,
 			});
+
+			if (veritabaniAdi != SeciliVeritabani?.Ad)
+				return;
 
 			if (!cevap.Basarili)
 			{

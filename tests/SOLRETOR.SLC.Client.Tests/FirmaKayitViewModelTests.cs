@@ -74,6 +74,14 @@ public class FirmaKayitViewModelTests
 
         Assert.True(await vm.Kaydet.Execute());
         Assert.Equal(KayitliVergiNo, (await istemci.LocalClientStateAsync(new())).Firma?.VergiNo);
+
+        // An unregistered number then empties the found company's fields for a new record.
+        vm.VergiNo = "9876543210";
+        await Bekle(() => vm.Mesaj == "Yeni firma kaydı yapılacak.", "yeni kayıt");
+        Assert.Equal(string.Empty, vm.Unvan);
+        Assert.Equal(string.Empty, vm.Il);
+        Assert.Equal(0, vm.SeciliIlceId);
+        Assert.True(vm.AlanlarDuzenlenebilir);
     }
 
     [Fact]

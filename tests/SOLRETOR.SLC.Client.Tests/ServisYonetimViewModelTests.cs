@@ -1,4 +1,5 @@
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using SOLRETOR.SLC.Client.Shared.Protos;
 using SOLRETOR.SLC.Client.UI.ViewModels;
 using static SOLRETOR.SLC.Client.Tests.YerelServisOrtami;
@@ -41,6 +42,15 @@ public class ServisYonetimViewModelTests
         var durum = await istemci.LocalClientStateAsync(new());
         Assert.Equal("Şube", durum.ServisAdi);
         Assert.Equal(vm.SeciliServis.ServisGuid, durum.ServisGuid);
+
+        // The service reported is the one sent, even when the selection is cleared meanwhile.
+        var merkez = vm.Servisler.Single(s => s.ServisAdi == "Merkez");
+        vm.SeciliServis = merkez;
+        var secim = vm.ServisSec.Execute().ToTask();
+        vm.SeciliServis = null;
+        await secim;
+        Assert.Equal(["Şube", "Merkez"], secilen.Select(s => s?.ServisAdi));
+        Assert.Equal(merkez.ServisGuid, (await istemci.LocalClientStateAsync(new())).ServisGuid);
     }
 
     [Fact]

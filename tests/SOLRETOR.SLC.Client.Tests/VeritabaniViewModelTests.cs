@@ -1,4 +1,5 @@
 using System.Reactive.Linq;
+using ReactiveUI;
 using SOLRETOR.SLC.Client.UI.Models;
 using SOLRETOR.SLC.Client.UI.ViewModels;
 using static SOLRETOR.SLC.Client.Tests.YerelServisOrtami;
@@ -91,6 +92,17 @@ public class VeritabaniViewModelTests
             Assert.Equal(new FileInfo(yedek.DosyaYolu).Length, yedek.BoyutByte);
             Assert.Contains("CREATE TABLE public.musteri", File.ReadAllText(yedek.DosyaYolu));
             Assert.NotNull(vm.Veritabanlari.Single(v => v.Ad == OrnekVeritabani).SonYedekTarihi);
+
+            // Selecting another database before the first one's backups arrive shows only its own.
+            var baskaListe = false;
+            using (vm.WhenAnyValue(x => x.Yedekler).Subscribe(l => baskaListe |= l.Any(y => !y.DosyaAdi.StartsWith(vm.SeciliVeritabani?.Ad + "_"))))
+            {
+                vm.SeciliVeritabani = vm.Veritabanlari.Single(v => v.Ad == OrnekVeritabani);
+                vm.SeciliVeritabani = vm.Veritabanlari.Single(v => v.Ad == "postgres");
+                await Bekle(() => vm.Yedekler.Count == 0, "diğer veritabanının yedekleri");
+                await vm.YedekleriYenile.Execute();
+            }
+            Assert.False(baskaListe);
         }
         finally
         {
