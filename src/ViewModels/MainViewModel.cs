@@ -101,15 +101,20 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
         // Cancelling first stops the status poll and any pending connect or countdown before their
         // resources are disposed.
         _shutdownCts.Cancel();
+        // The client is unsubscribed at once and closed in the background, as this cannot wait.
+        _ = KapatAsync();
         _disposables.Dispose();
         _shutdownCts.Dispose();
-        _baglantiLock.Dispose();
+        // A cancelled connection attempt still holding the lock releases it after this returns,
+        // so only a free lock is disposed.
+        if (_baglantiLock.Wait(0))
+            _baglantiLock.Dispose();
     }
 
     /// <summary>
     /// KapatAsync runs before the disposables and the lock are released, so the client is
-    /// unsubscribed and disposed while the lock still exists. The synchronous Dispose skips this
-    /// step.
+    /// unsubscribed and disposed while the lock still exists. The synchronous Dispose starts this
+    /// step without waiting for it.
     /// </summary>
     public async ValueTask DisposeAsync()
     {
@@ -747,8 +752,9 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
 
             // The loop retries until a connection succeeds, shutdown is requested or KapatAsync
             // clears the client; every failure shows a 10-second countdown (10, 9, ... 1) and then
-            // tries again.
-            while (_client is not null)
+            // tries again. A client that another caller connected while this one waited for the
+            // lock is not connected a second time.
+            while (_client is not null && !_client.IsConnected)
             {
                 try
                 {
@@ -807,67 +813,77 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
     /// </summary>
     private async Task DurumKontrolAsync()
     {
-        // Adım 1: Firma kaydı kontrol
-        var state = await _client!.LocalClientStateAsync(new Shared.Protos.LocalClientStateRequest());
-        FirmaUnvan = state.Firma?.Unvan ?? "-";
-        SeciliServisAdi = state.ServisAdi ?? string.Empty;
-
-        // A missing or blank tax number means no company is registered, whatever the company name
-        // says.
-        if (string.IsNullOrWhiteSpace(state.Firma?.VergiNo))
+        try
         {
-            Log("Kayıtlı veri bulunamadı. Firma kaydı başlatılıyor...");
-            StatusMesaj = "Firma kaydı yapılmamış. Lütfen firma kaydı yapın.";
-            await FirmaKayitAcAsync();
-
-            // Tekrar kontrol
-            state = await _client.LocalClientStateAsync(new Shared.Protos.LocalClientStateRequest());
+            // Adım 1: Firma kaydı kontrol
+            var state = await _client!.LocalClientStateAsync(new Shared.Protos.LocalClientStateRequest());
             FirmaUnvan = state.Firma?.Unvan ?? "-";
             SeciliServisAdi = state.ServisAdi ?? string.Empty;
 
+            // A missing or blank tax number means no company is registered, whatever the company name
+            // says.
             if (string.IsNullOrWhiteSpace(state.Firma?.VergiNo))
             {
-                Log("Firma kaydı yapılmadan işlem sonlandırıldı.");
-                StatusMesaj = "Firma kaydı yapılmadan işlem sonlandırıldı.";
-                return;
+                Log("Kayıtlı veri bulunamadı. Firma kaydı başlatılıyor...");
+                StatusMesaj = "Firma kaydı yapılmamış. Lütfen firma kaydı yapın.";
+                await FirmaKayitAcAsync();
+
+                // Tekrar kontrol
+                state = await _client.LocalClientStateAsync(new Shared.Protos.LocalClientStateRequest());
+                FirmaUnvan = state.Firma?.Unvan ?? "-";
+                SeciliServisAdi = state.ServisAdi ?? string.Empty;
+
+                if (string.IsNullOrWhiteSpace(state.Firma?.VergiNo))
+                {
+                    Log("Firma kaydı yapılmadan işlem sonlandırıldı.");
+                    StatusMesaj = "Firma kaydı yapılmadan işlem sonlandırıldı.";
+                    return;
+                }
+
+                Log("Firma kaydı yapıldı.");
+                StatusMesaj = "Firma kaydı yapıldı.";
             }
 
-            Log("Firma kaydı yapıldı.");
-            StatusMesaj = "Firma kaydı yapıldı.";
-        }
+            IslemAdimi = IslemAsamasi.FirmaYuklendi;
 
-        IslemAdimi = IslemAsamasi.FirmaYuklendi;
+            // Servisleri yükle (firma yüklendikten sonra)
+            await ServisleriYukleAsync();
 
-        // Servisleri yükle (firma yüklendikten sonra)
-        await ServisleriYukleAsync();
-
-        // Adım 2: Servis seçimi kontrol
-        if (string.IsNullOrWhiteSpace(state.ServisGuid))
-        {
-            Log("Servis seçimi bulunamadı. Servis seçim ekranı açılıyor...");
-            StatusMesaj = "Servis seçimi yapılmamış. Lütfen servis seçimi yapın.";
-            await ServisYonetimAcAsync();
-
-            // Tekrar kontrol
-            state = await _client.LocalClientStateAsync(new Shared.Protos.LocalClientStateRequest());
-            FirmaUnvan = state.Firma?.Unvan ?? "-";
-            SeciliServisAdi = state.ServisAdi ?? string.Empty;
-
+            // Adım 2: Servis seçimi kontrol
             if (string.IsNullOrWhiteSpace(state.ServisGuid))
             {
-                Log("Servis seçimi yapılmadan işlem sonlandırıldı.");
-                StatusMesaj = "Servis seçimi yapılmadan işlem sonlandırıldı.";
-                return;
+                Log("Servis seçimi bulunamadı. Servis seçim ekranı açılıyor...");
+                StatusMesaj = "Servis seçimi yapılmamış. Lütfen servis seçimi yapın.";
+                await ServisYonetimAcAsync();
+
+                // Tekrar kontrol
+                state = await _client.LocalClientStateAsync(new Shared.Protos.LocalClientStateRequest());
+                FirmaUnvan = state.Firma?.Unvan ?? "-";
+                SeciliServisAdi = state.ServisAdi ?? string.Empty;
+
+                if (string.IsNullOrWhiteSpace(state.ServisGuid))
+                {
+                    Log("Servis seçimi yapılmadan işlem sonlandırıldı.");
+                    StatusMesaj = "Servis seçimi yapılmadan işlem sonlandırıldı.";
+                    return;
+                }
+
+                Log("Servis seçimi yapıldı.");
+                StatusMesaj = "Servis seçimi yapıldı.";
             }
 
-            Log("Servis seçimi yapıldı.");
-            StatusMesaj = "Servis seçimi yapıldı.";
+            // Adım 3: Lisansları yükle (servis seçimi yapılmışsa)
+            ServisBilgisiVisible = true;
+            IslemAdimi = IslemAsamasi.ServisSecildi;
+            await LisanslariYukleAsync();
         }
-
-        // Adım 3: Lisansları yükle (servis seçimi yapılmışsa)
-        ServisBilgisiVisible = true;
-        IslemAdimi = IslemAsamasi.ServisSecildi;
-        await LisanslariYukleAsync();
+        catch (Exception ex)
+        {
+            // The task is not awaited by its caller, so a failed state request, or a client
+            // cleared meanwhile, is reported here instead of being lost.
+            StatusMesaj = $"Durum kontrol hatası: {ex.Message}";
+            Log($"Durum kontrol hatası: {ex.Message}");
+        }
     }
 
     private async Task ServisleriYukleAsync()

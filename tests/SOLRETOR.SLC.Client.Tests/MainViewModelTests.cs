@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
+using System.Reactive.Threading.Tasks;
 using ReactiveUI;
 using SOLRETOR.SLC.Client.UI.Models;
 using SOLRETOR.SLC.Client.UI.ViewModels;
@@ -9,13 +10,20 @@ namespace SOLRETOR.SLC.Client.Tests;
 
 public class MainViewModelTests
 {
-    [Fact]
-    public async Task Geri_sayimda_yeniden_baglan_servis_acilinca_baglanir()
+    /// <summary>A loopback port that nothing listens on.</summary>
+    private static int BosPort()
     {
         var dinleyici = new TcpListener(IPAddress.Loopback, 0);
         dinleyici.Start();
         var port = ((IPEndPoint)dinleyici.LocalEndpoint).Port;
         dinleyici.Stop();
+        return port;
+    }
+
+    [Fact]
+    public async Task Geri_sayimda_yeniden_baglan_servis_acilinca_baglanir()
+    {
+        var port = BosPort();
 
         await using var vm = new MainViewModel { PortText = port.ToString() };
         // The notification handlers reach for the WPF dispatcher, absent here, so the connection
@@ -29,5 +37,20 @@ public class MainViewModelTests
 
         await using var ortam = await YerelServisOrtami.BaslatAsync($"--Kestrel:EndPoints:Htt:Url=http://localhost:{port}");
         await YerelServisOrtami.Bekle(() => durumlar.Contains(BaglantiDurumu.Bagli), "servise bağlanma", TimeSpan.FromSeconds(25));
+        // With the connection dropped, setup's first state request fails, and that is reported.
+        await YerelServisOrtami.Bekle(() => vm.StatusMesaj.StartsWith("Durum kontrol hatası: "), "kurulum hatası");
+    }
+
+    [Fact]
+    public async Task Geri_sayimda_kapatilan_gorunum_modeli_hata_vermez()
+    {
+        var port = BosPort();
+
+        // The cancelled attempt releases the connection lock after Dispose has returned.
+        var vm = new MainViewModel { PortText = port.ToString() };
+        var baglanti = vm.YenidenBaglan.Execute().ToTask();
+        await YerelServisOrtami.Bekle(() => vm.YenidenBaglanmaSayimiAktif, "geri sayım");
+        vm.Dispose();
+        await baglanti.WaitAsync(YerelServisOrtami.Sure);
     }
 }
