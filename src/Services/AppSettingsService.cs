@@ -30,7 +30,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
                 var url = doc.RootElement
                              .GetProperty("Kestrel")
                              .GetProperty("EndPoints")
-                             .GetProperty("Htt")
+                             .GetProperty("Http")
                              .GetProperty("Url")
                              .GetString();
 
@@ -51,7 +51,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
                 {
                   "Kestrel": {
                     "EndPoints": {
-                        "Htt": {
+                        "Http": {
                         "Url": "http://0.0.0.0:{{yeniPort}}"
                       }
                     }
@@ -70,7 +70,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
             var urlElement = doc.RootElement
                 .GetProperty("Kestrel")
                 .GetProperty("EndPoints")
-                .GetProperty("Htt")
+                .GetProperty("Http")
                 .GetProperty("Url");
 
             var mevcutUrl = urlElement.GetString()!;
@@ -85,7 +85,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
             // Edited through JsonNode so the other settings are kept. The file is rewritten with
             // indentation, which changes its original formatting.
             var jsonNode = JsonNode.Parse(json)!;
-            jsonNode["Kestrel"]!["EndPoints"]!["Htt"]!["Url"] = yeniUrl;
+            jsonNode["Kestrel"]!["EndPoints"]!["Http"]!["Url"] = yeniUrl;
 
 
             var opts = new JsonSerializerOptions { WriteIndented = true };

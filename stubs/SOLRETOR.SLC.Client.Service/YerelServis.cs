@@ -12,7 +12,7 @@ public static class YerelServis
 {
     /// <summary>
     /// Builds the stand-in from command-line arguments: Program runs it, tests host it in-process.
-    /// Settings: Kestrel:EndPoints:Htt:Url (the port the client reads from the same key),
+    /// Settings: Kestrel:EndPoints:Http:Url (the port the client reads from the same key),
     /// VeriDosyasi (the data file) and YedekKlasoru (the backup folder), relative to the program's
     /// folder.
     /// </summary>

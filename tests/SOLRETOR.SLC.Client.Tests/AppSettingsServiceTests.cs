@@ -47,7 +47,7 @@ public class AppSettingsServiceTests : IDisposable
         File.WriteAllText(_dosya, """
             {
               "Logging": { "LogLevel": { "Default": "Warning" } },
-              "Kestrel": { "EndPoints": { "Htt": { "Url": "http://localhost:37080" } } },
+              "Kestrel": { "EndPoints": { "Http": { "Url": "http://localhost:37080" } } },
               "VeriDosyasi": "veri.json"
             }
             """);
@@ -56,7 +56,7 @@ public class AppSettingsServiceTests : IDisposable
         servis.PortuKaydet(39222);
 
         var json = JsonNode.Parse(File.ReadAllText(_dosya))!;
-        Assert.Equal("http://localhost:39222", (string?)json["Kestrel"]!["EndPoints"]!["Htt"]!["Url"]);
+        Assert.Equal("http://localhost:39222", (string?)json["Kestrel"]!["EndPoints"]!["Http"]!["Url"]);
         Assert.Equal("Warning", (string?)json["Logging"]!["LogLevel"]!["Default"]);
         Assert.Equal("veri.json", (string?)json["VeriDosyasi"]);
         Assert.Equal(39222, servis.PortuOku());

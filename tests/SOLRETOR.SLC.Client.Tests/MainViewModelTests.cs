@@ -35,7 +35,7 @@ public class MainViewModelTests
         await YerelServisOrtami.Bekle(() => vm.YenidenBaglanmaSayimiAktif, "geri sayım");
         vm.YenidenBaglan.Execute().Subscribe();
 
-        await using var ortam = await YerelServisOrtami.BaslatAsync($"--Kestrel:EndPoints:Htt:Url=http://localhost:{port}");
+        await using var ortam = await YerelServisOrtami.BaslatAsync($"--Kestrel:EndPoints:Http:Url=http://localhost:{port}");
         await YerelServisOrtami.Bekle(() => durumlar.Contains(BaglantiDurumu.Bagli), "servise bağlanma", TimeSpan.FromSeconds(25));
         // With the connection dropped, setup's first state request fails, and that is reported.
         await YerelServisOrtami.Bekle(() => vm.StatusMesaj.StartsWith("Durum kontrol hatası: "), "kurulum hatası");

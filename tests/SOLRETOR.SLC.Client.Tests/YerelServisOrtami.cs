@@ -39,7 +39,7 @@ public sealed class YerelServisOrtami : IAsyncDisposable
 
         var app = YerelServis.Olustur(
         [
-            "--Kestrel:EndPoints:Htt:Url=http://127.0.0.1:0",
+            "--Kestrel:EndPoints:Http:Url=http://127.0.0.1:0",
             $"--VeriDosyasi={veriDosyasi}",
             .. ekAyarlar
         ]);
