@@ -13,7 +13,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
     public class AppSettingsService
     {
         private readonly string _dosyaYolu =
-            Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+            Path.Combine(AppContext.BaseDirectory, DosyaAdi);
 
         private const string DosyaAdi = "appsettings.json";
 
@@ -22,7 +22,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
             try
             {
                 if (!File.Exists(_dosyaYolu))
-                    return 37080;
+                    return AppConstants.DefaultPort;
 
                 var json = File.ReadAllText(_dosyaYolu);
                 using var doc = JsonDocument.Parse(json);
@@ -38,7 +38,7 @@ namespace SOLRETOR.SLC.Client.UI.Services
             }
             catch
             {
-                return 37080;
+                return AppConstants.DefaultPort;
             }
         }
 

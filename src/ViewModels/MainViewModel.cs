@@ -165,13 +165,13 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
     {
         get;
         set => this.RaiseAndSetIfChanged(ref field, value);
-    } = "37080";
+    } = AppConstants.DefaultPort.ToString();
 
     public string PortText
     {
         get;
         set => this.RaiseAndSetIfChanged(ref field, value);
-    } = "37080";
+    } = AppConstants.DefaultPort.ToString();
 
     public string FirmaUnvan
     {
@@ -783,7 +783,7 @@ public class MainViewModel : ReactiveObject, IDisposable, IAsyncDisposable
                     try
                     {
                         YenidenBaglanmaSayimiAktif = true;
-                        for (int i = 10; i > 0; i--)
+                        for (int i = AppConstants.ConnectionRetryIntervalSeconds; i > 0; i--)
                         {
                             YenidenBaglanmaKalanSaniye = i;
                             await Task.Delay(TimeSpan.FromSeconds(1), _shutdownCts.Token);
