@@ -19,7 +19,7 @@ namespace SOLRETOR.SLC.Client.UI.ViewModels
         /// Fixed at construction; Guncelle never changes it, so a refresh with a different licence
         /// keeps the original Guid.
         /// </summary>
-        private readonly string _guid = ""; // Guid alanını readonly yapıyoruz
+        private readonly string _guid = "";
         private LisansTuru _tur;
         private LisansDurumu _durum;
         private DateTime _baslangicTarihi;
